@@ -431,7 +431,7 @@ namespace TimbreEscolar {
 
             lock (_dbLock) {
                 string adminHash, adminSalt;
-                Security.CreatePasswordHash(password, out adminHash, out adminSalt);
+                Security.HashPassword(password, out adminHash, out adminSalt);
 
                 User targetAdmin = _config.users.FirstOrDefault(u => u.id == "usr_admin")
                     ?? _config.users.FirstOrDefault(u => string.Equals(u.username, "admin", StringComparison.OrdinalIgnoreCase))
