@@ -87,10 +87,9 @@ namespace TimbreEscolar
         /// </summary>
         public string time { get; set; } // Formato "08:30"
         /// <summary>
-        /// Numbering follows DayOfWeek, where Sunday is 0, so (int)DateTime.DayOfWeek can be
-        /// matched directly.
+        /// ISO numbering, as Scheduler.GetIsoDayOfWeek gives it: Monday is 1 and Sunday is 7.
         /// </summary>
-        public List<int> days { get; set; } // 0=Domingo, 1=Lunes, ..., 6=Sábado
+        public List<int> days { get; set; } // 1=Lunes, 2=Martes, ..., 7=Domingo
         public bool enabled { get; set; }
         public string type { get; set; } // "single" o "playlist"
         public string audioId { get; set; }
