@@ -504,7 +504,7 @@ namespace TimbreEscolar
                 {
                     // Work is queued with BeginInvoke and not waited on. Any exception from the
                     // action is swallowed.
-                    _dispatcher.BeginInvoke(new Action(delegate
+                    _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(delegate
                     {
                         try { action(); } catch { }
                     }));
