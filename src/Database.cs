@@ -924,7 +924,9 @@ namespace TimbreEscolar {
                 try {
                     var serializer = CreateSerializer();
                     var importedCfg = serializer.Deserialize<AppConfig>(json);
-                    if (importedCfg == null || importedCfg.profiles == null || importedCfg.alarms == null) {
+                    // AppConfig starts with empty lists, so a backup that lacks them is told by its keys.
+                    var rawCfg = serializer.DeserializeObject(json) as Dictionary<string, object>;
+                    if (importedCfg == null || rawCfg == null || !rawCfg.ContainsKey("profiles") || !rawCfg.ContainsKey("alarms") || importedCfg.profiles == null || importedCfg.alarms == null) {
                         error = "El formato del archivo de respaldo no es válido.";
                         return false;
                     }
