@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using TimbreEscolar;
 using Xunit;
@@ -178,6 +181,27 @@ namespace TimbreEscolar.Tests
             Assert.Equal(400, TestServer.Send("POST", "/api/backup/import", admin, new { systemEnabled = false }).Status);
             Assert.Equal(400, TestServer.Send("POST", "/api/backup/import", admin, new { configJson = "{\"profiles\":[]}" }).Status);
             Assert.NotNull(Database.GetAlarmById("alm_entrada"));
+        }
+
+        [Fact]
+        public void PanelFilesAreServedAndPathsOutsideWwwAreRefused()
+        {
+            TestServer.Reset();
+            var index = TestServer.Send("GET", "/");
+            Assert.Equal("text/html; charset=utf-8", index.ContentType);
+            Assert.Contains("<script src=\"app.js\"></script>", index.Text);
+            var script = TestServer.Send("GET", "/app.js");
+            Assert.Equal("application/javascript; charset=utf-8", script.ContentType);
+            Assert.Contains("/api/auth/login", script.Text);
+
+            // Sent by hand, since a web client would resolve the dots before sending.
+            using (var client = new TcpClient("127.0.0.1", HttpServer.Port))
+            {
+                var stream = client.GetStream();
+                byte[] request = Encoding.ASCII.GetBytes("GET /%2e%2e/TimbreEscolar.exe HTTP/1.1\r\nHost: localhost\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                Assert.StartsWith("HTTP/1.1 403", new StreamReader(stream).ReadLine());
+            }
         }
 
         [Fact]
