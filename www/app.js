@@ -67,9 +67,11 @@
         m.hidden = !text;
     }
 
-    function showError(err) {
-        showMessage(err instanceof TypeError ? 'No se pudo conectar con el servidor.' : err.message, false);
+    function errorText(err) {
+        return err instanceof TypeError ? 'No se pudo conectar con el servidor.' : err.message;
     }
+
+    function showError(err) { showMessage(errorText(err), false); }
 
     // Calls the API with the session token. A 401 goes back to the sign-in form; any failure
     // rejects with the server's error text.
@@ -129,22 +131,13 @@
         e.preventDefault();
         var f = e.target;
         $('error-login').textContent = '';
-        fetch('/api/auth/login', {
-            method: 'POST',
-            headers: { 'Content-Type': 'application/json' },
-            body: JSON.stringify({ username: f.username.value, password: f.password.value })
-        }).then(function (res) {
-            return res.json().then(function (json) {
-                if (!res.ok) throw new Error(json.error || ('Error ' + res.status));
-                return json;
-            });
-        }).then(function (json) {
+        api('POST', '/api/auth/login', { username: f.username.value, password: f.password.value }).then(function (json) {
             token = json.token;
             sessionStorage.setItem('token', token);
             f.password.value = '';
             showPanel(json.user);
         }).catch(function (err) {
-            $('error-login').textContent = err instanceof TypeError ? 'No se pudo conectar con el servidor.' : err.message;
+            $('error-login').textContent = errorText(err);
         });
     });
 
