@@ -934,10 +934,11 @@ namespace TimbreEscolar {
                     if (importedCfg.users == null || !importedCfg.users.Any(u => u.role == "admin")) {
                         importedCfg.users = _config.users;
                     }
+                    int currentPort = _config.port;
                     _config = importedCfg;
-                    // This fills in any lists the backup lacks before saving. A missing or
-                    // non-positive port falls back to the value that was passed in.
-                    EnsureConfigIntegrity(_config.port);
+                    // This fills in any lists the backup lacks before saving. A non-positive port
+                    // falls back to the port in use before the import.
+                    EnsureConfigIntegrity(currentPort);
                     SaveInternal();
                     return true;
                 } catch (Exception ex) {
