@@ -171,9 +171,9 @@ namespace TimbreEscolar
                     foreach (string tid in list.trackIds)
                     {
                         AudioFile f = Database.GetAudioById(tid);
-                        // Track ids that cannot be found are skipped rather than failing the whole
-                        // playlist.
-                        if (f != null) queue.Add(f);
+                        // Track ids that cannot be found, or whose file is missing from the audio
+                        // folder, are skipped rather than failing the whole playlist.
+                        if (f != null && File.Exists(Path.Combine(Database.AudioDir, f.fileName))) queue.Add(f);
                     }
                 }
 
@@ -226,7 +226,7 @@ namespace TimbreEscolar
             else
             {
                 AudioFile single = Database.GetAudioById(alarm.audioId);
-                if (single == null)
+                if (single == null || !File.Exists(Path.Combine(Database.AudioDir, single.fileName)))
                 {
                     error = "No se encontró el archivo de audio asignado.";
                     return false;
