@@ -409,20 +409,21 @@ namespace TimbreEscolar
                         shouldLoopTrack = true;
                     }
                 }
-            }
 
-            // Stop and AdvanceOrLoopTrack take _stateLock themselves, so they run only after the
-            // lock above has been released.
-            if (shouldStopAll)
-            {
-                Stop();
-                return;
-            }
+                // Stop and AdvanceOrLoopTrack take _stateLock again (a lock is reentrant) and only
+                // queue the player's work. They run before the lock is released, so a bell triggered
+                // after the checks above is never stopped or advanced by this tick.
+                if (shouldStopAll)
+                {
+                    Stop();
+                    return;
+                }
 
-            if (shouldLoopTrack)
-            {
-                AdvanceOrLoopTrack();
-                return;
+                if (shouldLoopTrack)
+                {
+                    AdvanceOrLoopTrack();
+                    return;
+                }
             }
 
             // Procesar fade-out dinámico en el control de volumen del sonido local
