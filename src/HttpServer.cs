@@ -385,10 +385,10 @@ namespace TimbreEscolar
                 return;
             }
 
-            var user2 = sessionInfo.User;
+            var currentUser = sessionInfo.User;
             // Only a role equal to "admin", ignoring case, counts as admin. Any other role follows
             // the restricted branches below.
-            bool isAdmin = string.Equals(user2.role, "admin", StringComparison.OrdinalIgnoreCase);
+            bool isAdmin = string.Equals(currentUser.role, "admin", StringComparison.OrdinalIgnoreCase);
 
             // Logout, me, status, data, creating playlists, editing playlists, uploading audio,
             // streaming audio and editing alarm media are open to any signed-in role. Routes that
@@ -397,14 +397,14 @@ namespace TimbreEscolar
             if (method == "POST" && string.Equals(path, "/api/auth/logout", StringComparison.OrdinalIgnoreCase))
             {
                 Security.InvalidateSession(token);
-                Database.AddAuditLog(user2.username, user2.role, "LOGOUT", "Cierre de sesión.", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "LOGOUT", "Cierre de sesión.", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
 
             if (method == "GET" && string.Equals(path, "/api/auth/me", StringComparison.OrdinalIgnoreCase))
             {
-                SendJsonResponse(ns, 200, "OK", new { user = user2.ToDto() });
+                SendJsonResponse(ns, 200, "OK", new { user = currentUser.ToDto() });
                 return;
             }
 
@@ -451,7 +451,7 @@ namespace TimbreEscolar
             {
                 if (!isAdmin)
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Intento no autorizado de crear timbre.", req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Intento no autorizado de crear timbre.", req.ClientIp);
                     SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. El rol Gestor no puede crear timbres." });
                     return;
                 }
@@ -459,7 +459,7 @@ namespace TimbreEscolar
                 var body = ParseJsonBody(req);
                 var newAlarm = ParseAlarmFromDict(body);
                 var saved = Database.CreateAlarm(newAlarm);
-                Database.AddAuditLog(user2.username, user2.role, "ALARM_CREATE", "Creado timbre '" + saved.name + "' (" + saved.time + ")", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "ALARM_CREATE", "Creado timbre '" + saved.name + "' (" + saved.time + ")", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new
                 {
                     ok = true,
@@ -536,8 +536,8 @@ namespace TimbreEscolar
                     }
                     if (body.ContainsKey("profileId") && body["profileId"] != null)
                     {
-                        string nodr = Convert.ToString(body["profileId"]).Trim();
-                        if (nodr != existing.profileId) modifiedSchedulingFields = true;
+                        string pid = Convert.ToString(body["profileId"]).Trim();
+                        if (pid != existing.profileId) modifiedSchedulingFields = true;
                     }
                     if (body.ContainsKey("days") && body["days"] != null)
                     {
@@ -563,7 +563,7 @@ namespace TimbreEscolar
 
                     if (modifiedSchedulingFields)
                     {
-                        Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Gestor intentó modificar parámetros horarios protegidos del timbre '" + existing.name + "'", req.ClientIp);
+                        Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Gestor intentó modificar parámetros horarios protegidos del timbre '" + existing.name + "'", req.ClientIp);
                         SendJsonResponse(ns, 403, "Forbidden", new { error = "Operación denegada: el rol Gestor solo puede cambiar la canción o playlist asignada al timbre, no su hora ni su duración." });
                         return;
                     }
@@ -584,7 +584,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 404, "Not Found", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "ALARM_MEDIA_UPDATE", "Actualizada música del timbre '" + updated.name + "' (" + updated.type + ")", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "ALARM_MEDIA_UPDATE", "Actualizada música del timbre '" + updated.name + "' (" + updated.type + ")", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = updated.id, alarm = updated });
                 return;
             }
@@ -593,7 +593,7 @@ namespace TimbreEscolar
             {
                 if (!isAdmin)
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Intento no autorizado de editar horario de timbre.", req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Intento no autorizado de editar horario de timbre.", req.ClientIp);
                     SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. Solo el Administrador puede modificar horarios y duraciones." });
                     return;
                 }
@@ -608,7 +608,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 404, "Not Found", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "ALARM_UPDATE", "Editado timbre '" + updated.name + "' (" + updated.time + ")", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "ALARM_UPDATE", "Editado timbre '" + updated.name + "' (" + updated.time + ")", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = updated.id, alarm = updated });
                 return;
             }
@@ -617,7 +617,7 @@ namespace TimbreEscolar
             {
                 if (!isAdmin)
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Intento no autorizado de eliminar timbre.", req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Intento no autorizado de eliminar timbre.", req.ClientIp);
                     SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. Solo el Administrador puede eliminar timbres." });
                     return;
                 }
@@ -629,7 +629,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 404, "Not Found", new { error = "Timbre no encontrado." });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "ALARM_DELETE", "Eliminado timbre ID " + idPart, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "ALARM_DELETE", "Eliminado timbre ID " + idPart, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -685,16 +685,16 @@ namespace TimbreEscolar
                     }
                 }
 
-                string cleanName, detectedMime, err;
-                if (!Security.ValidateAudioUpload(fileName, fileBytes, out cleanName, out detectedMime, out err))
+                string cleanName, safeExtension, err;
+                if (!Security.ValidateAudioUpload(fileName, fileBytes, out cleanName, out safeExtension, out err))
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_UPLOAD_REJECT", "Rechazada subida de archivo '" + (fileName ?? "null") + "': " + err, req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_UPLOAD_REJECT", "Rechazada subida de archivo '" + (fileName ?? "null") + "': " + err, req.ClientIp);
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
 
-                var saved = Database.SaveUploadedAudio(cleanName, detectedMime, fileBytes, user2.username);
-                Database.AddAuditLog(user2.username, user2.role, "AUDIO_UPLOAD", "Subido archivo de audio '" + saved.originalName + "' (" + saved.sizeBytes + " bytes)", req.ClientIp);
+                var saved = Database.SaveUploadedAudio(cleanName, safeExtension, fileBytes, currentUser.username);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "AUDIO_UPLOAD", "Subido archivo de audio '" + saved.originalName + "' (" + saved.sizeBytes + " bytes)", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new
                 {
                     ok = true,
@@ -744,7 +744,7 @@ namespace TimbreEscolar
             {
                 if (!isAdmin)
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Intento no autorizado de borrar archivo de audio.", req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Intento no autorizado de borrar archivo de audio.", req.ClientIp);
                     SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. Solo el Administrador puede eliminar archivos de audio." });
                     return;
                 }
@@ -757,7 +757,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "AUDIO_DELETE", "Eliminado audio ID " + idPart, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "AUDIO_DELETE", "Eliminado audio ID " + idPart, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -769,7 +769,7 @@ namespace TimbreEscolar
                 var tracks = ParseStringList(body.ContainsKey("trackIds") ? body["trackIds"] : null);
                 bool shuffle = GetBool(body, "shuffle", true);
                 var pl = Database.CreatePlaylist(name, tracks, shuffle);
-                Database.AddAuditLog(user2.username, user2.role, "PLAYLIST_CREATE", "Creada lista '" + pl.name + "'", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYLIST_CREATE", "Creada lista '" + pl.name + "'", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = pl.id, name = pl.name, trackIds = pl.trackIds, shuffle = pl.shuffle, playlist = pl });
                 return;
             }
@@ -788,7 +788,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 404, "Not Found", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "PLAYLIST_UPDATE", "Actualizada lista '" + pl.name + "'", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYLIST_UPDATE", "Actualizada lista '" + pl.name + "'", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = pl.id, name = pl.name, trackIds = pl.trackIds, shuffle = pl.shuffle, playlist = pl });
                 return;
             }
@@ -797,7 +797,7 @@ namespace TimbreEscolar
             {
                 if (!isAdmin)
                 {
-                    Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Intento no autorizado de borrar playlist.", req.ClientIp);
+                    Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Intento no autorizado de borrar playlist.", req.ClientIp);
                     SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. Solo el Administrador puede eliminar listas de reproducción." });
                     return;
                 }
@@ -809,7 +809,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 404, "Not Found", new { error = "Lista no encontrada." });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "PLAYLIST_DELETE", "Eliminada lista ID " + idPart, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYLIST_DELETE", "Eliminada lista ID " + idPart, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -819,7 +819,7 @@ namespace TimbreEscolar
             // for an unknown path gets 403, not 404.
             if (!isAdmin)
             {
-                Database.AddAuditLog(user2.username, user2.role, "SECURITY_RBAC_DENY", "Acceso denegado a " + method + " " + path, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "SECURITY_RBAC_DENY", "Acceso denegado a " + method + " " + path, req.ClientIp);
                 SendJsonResponse(ns, 403, "Forbidden", new { error = "Permiso denegado. Esta operación requiere privilegios de Administrador." });
                 return;
             }
@@ -830,7 +830,7 @@ namespace TimbreEscolar
                 string pid = body.ContainsKey("activeProfileId") ? GetStr(body, "activeProfileId") : (body.ContainsKey("profileId") ? GetStr(body, "profileId") : (string)null);
                 bool? enabled = body.ContainsKey("systemEnabled") ? (bool?)GetBool(body, "systemEnabled", true) : null;
                 Database.UpdateSystemSettings(pid, enabled);
-                Database.AddAuditLog(user2.username, user2.role, "SETTINGS_UPDATE", "Perfil activo: " + (pid ?? "(sin cambio)") + ", Sistema habilitado: " + (enabled.HasValue ? enabled.Value.ToString() : "(sin cambio)"), req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "SETTINGS_UPDATE", "Perfil activo: " + (pid ?? "(sin cambio)") + ", Sistema habilitado: " + (enabled.HasValue ? enabled.Value.ToString() : "(sin cambio)"), req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -841,7 +841,7 @@ namespace TimbreEscolar
                 string name = GetStr(body, "name");
                 string desc = GetStr(body, "description");
                 var prof = Database.CreateProfile(name, desc);
-                Database.AddAuditLog(user2.username, user2.role, "PROFILE_CREATE", "Creado perfil '" + prof.name + "'", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PROFILE_CREATE", "Creado perfil '" + prof.name + "'", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = prof.id, profile = prof });
                 return;
             }
@@ -853,7 +853,7 @@ namespace TimbreEscolar
                 string start = GetStr(body, "startDate");
                 string end = GetStr(body, "endDate");
                 var holiday = Database.CreateHoliday(name, start, end);
-                Database.AddAuditLog(user2.username, user2.role, "HOLIDAY_CREATE", "Festivo '" + holiday.name + "' (" + holiday.startDate + " a " + holiday.endDate + ")", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "HOLIDAY_CREATE", "Festivo '" + holiday.name + "' (" + holiday.startDate + " a " + holiday.endDate + ")", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = holiday.id, holiday = holiday });
                 return;
             }
@@ -864,7 +864,7 @@ namespace TimbreEscolar
                 // The result of DeleteHoliday is not checked, so this always reports success and
                 // writes an audit entry, even for an unknown id.
                 Database.DeleteHoliday(idPart);
-                Database.AddAuditLog(user2.username, user2.role, "HOLIDAY_DELETE", "Eliminado festivo ID " + idPart, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "HOLIDAY_DELETE", "Eliminado festivo ID " + idPart, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -899,7 +899,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "PLAYBACK_MANUAL", "Disparo manual: " + testAlarm.name, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYBACK_MANUAL", "Disparo manual: " + testAlarm.name, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, playback = AudioEngine.GetStatus() });
                 return;
             }
@@ -925,7 +925,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "PLAYBACK_EMERGENCY", "ACTIVADA ALERTA ESPECIAL: " + alert.name, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYBACK_EMERGENCY", "ACTIVADA ALERTA ESPECIAL: " + alert.name, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, playback = AudioEngine.GetStatus() });
                 return;
             }
@@ -933,7 +933,7 @@ namespace TimbreEscolar
             if (method == "POST" && string.Equals(path, "/api/playback/stop", StringComparison.OrdinalIgnoreCase))
             {
                 AudioEngine.Stop();
-                Database.AddAuditLog(user2.username, user2.role, "PLAYBACK_STOP", "Detenida reproducción en curso manualmente.", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "PLAYBACK_STOP", "Detenida reproducción en curso manualmente.", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, playback = AudioEngine.GetStatus() });
                 return;
             }
@@ -958,7 +958,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "USER_CREATE", "Creado usuario '" + u.username + "' con rol '" + u.role + "'", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "USER_CREATE", "Creado usuario '" + u.username + "' con rol '" + u.role + "'", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = u.id, user = u.ToDto() });
                 return;
             }
@@ -977,7 +977,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "USER_UPDATE", "Actualizado usuario '" + u.username + "' (" + u.role + ")", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "USER_UPDATE", "Actualizado usuario '" + u.username + "' (" + u.role + ")", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true, id = u.id, user = u.ToDto() });
                 return;
             }
@@ -992,7 +992,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "USER_DELETE", "Eliminado usuario ID " + idPart, req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "USER_DELETE", "Eliminado usuario ID " + idPart, req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
@@ -1030,7 +1030,7 @@ namespace TimbreEscolar
                     SendJsonResponse(ns, 400, "Bad Request", new { error = err });
                     return;
                 }
-                Database.AddAuditLog(user2.username, user2.role, "BACKUP_IMPORT", "Importada copia de seguridad del sistema.", req.ClientIp);
+                Database.AddAuditLog(currentUser.username, currentUser.role, "BACKUP_IMPORT", "Importada copia de seguridad del sistema.", req.ClientIp);
                 SendJsonResponse(ns, 200, "OK", new { ok = true });
                 return;
             }
