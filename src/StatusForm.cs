@@ -146,14 +146,14 @@ namespace TimbreEscolar
             this.Controls.Add(headerPanel);
 
             // Etiqueta de direcciones
-            var lblLabel = new Label
+            var lblUrlsTitle = new Label
             {
                 Text = "Direcciones de acceso desde cualquier PC / Móvil del centro:",
                 ForeColor = Color.FromArgb(148, 163, 184),
                 AutoSize = true,
                 Location = new Point(20, 80)
             };
-            this.Controls.Add(lblLabel);
+            this.Controls.Add(lblUrlsTitle);
 
             // Bloque de direcciones
             var ips = HttpServer.GetLocalLanIps();
