@@ -127,7 +127,7 @@ namespace TimbreEscolar {
                 // Each note lasts 2 s. For 10 s this gives the five listed notes: at t = 9.9 the
                 // index is 4. The Min only matters for longer durations, where the last note is
                 // held instead of indexing past the array.
-                int noteIdx = Math.Min((int)(t / (2.0)), notes.Length - 1);
+                int noteIdx = Math.Min((int)(t / 2.0), notes.Length - 1);
                 double localT = t - (noteIdx * 2.0);
                 double freq = notes[noteIdx];
                 // Each note restarts its decay. After 2 s the envelope is e^-2.8 ≈ 0.06, which

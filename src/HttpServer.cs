@@ -827,7 +827,7 @@ namespace TimbreEscolar
             if (method == "PUT" && string.Equals(path, "/api/settings/profile", StringComparison.OrdinalIgnoreCase))
             {
                 var body = ParseJsonBody(req);
-                string pid = body.ContainsKey("activeProfileId") ? GetStr(body, "activeProfileId") : (body.ContainsKey("profileId") ? GetStr(body, "profileId") : (string)null);
+                string pid = body.ContainsKey("activeProfileId") ? GetStr(body, "activeProfileId") : (body.ContainsKey("profileId") ? GetStr(body, "profileId") : null);
                 bool? enabled = body.ContainsKey("systemEnabled") ? (bool?)GetBool(body, "systemEnabled", true) : null;
                 Database.UpdateSystemSettings(pid, enabled);
                 Database.AddAuditLog(currentUser.username, currentUser.role, "SETTINGS_UPDATE", "Perfil activo: " + (pid ?? "(sin cambio)") + ", Sistema habilitado: " + (enabled.HasValue ? enabled.Value.ToString() : "(sin cambio)"), req.ClientIp);
