@@ -8,7 +8,7 @@ namespace TimbreEscolar
         public string id { get; set; }
         public string username { get; set; }
         public string displayName { get; set; }
-        public string role { get; set; } // "admin", "operador"
+        public string role { get; set; } // "admin", "gestor"
         public string passwordHash { get; set; }
         public string passwordSalt { get; set; }
         public string createdAt { get; set; }
